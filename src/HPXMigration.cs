@@ -19,7 +19,7 @@ namespace WinGetDownloader
         static NamedPipeClientStream? client = null;
         static StreamWriter? logWriter;
 
-        private static async void ConnectNamedPipeServer()
+        private static async Task ConnectNamedPipeServer()
         {
             // The pipe lives in the caller's app container namespace, so the path needs this
             // process's session and the caller's SID.
@@ -82,9 +82,9 @@ namespace WinGetDownloader
             // args[0] must hold the caller's SID; with no arguments this throws before anything
             // else runs.
             sid = args[0];
-            // Not awaited: installation starts while the pipe connects, so early progress is
-            // dropped until writer is set.
-            ConnectNamedPipeServer();
+            // Awaited only after the install: installation starts while the pipe connects, so
+            // early progress is dropped until writer is set, but the outcome is still sent.
+            var connecting = ConnectNamedPipeServer();
 
             logWriter.WriteLine("Pre Install");
 
@@ -103,6 +103,7 @@ namespace WinGetDownloader
 
             logWriter.WriteLine("Post Install");
 
+            await connecting;
             if (writer != null && client != null)
             {
                 // An already installed package counts as success, and that message may arrive on

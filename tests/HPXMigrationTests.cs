@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace WinGetDownloader.Tests
@@ -18,7 +19,7 @@ namespace WinGetDownloader.Tests
         static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
         readonly string temp = Directory.CreateTempSubdirectory().FullName;
 
-        List<string> Run(string? source = null, bool listen = true)
+        List<string> Run(string? source = null, bool listen = true, int listenAfter = 0)
         {
             var info = new ProcessStartInfo("dotnet", [typeof(HPXMigration).Assembly.Location, Sid]);
             info.Environment["TMPDIR"] = temp;
@@ -26,8 +27,9 @@ namespace WinGetDownloader.Tests
             info.Environment["WINGET_SOURCE"] = source ?? Path.Combine(Stubs, "packages");
             info.Environment["WINGET_ROOT"] = Path.Combine(temp, "root");
             var name = $"Sessions\\{Process.GetCurrentProcess().SessionId}\\AppContainerNamedObjects\\{Sid}\\mypipe";
-            using var server = listen ? new NamedPipeServerStream(Path.Combine(temp, "CoreFxPipe_" + name)) : null;
             using var program = Process.Start(info)!;
+            Thread.Sleep(listenAfter);
+            using var server = listen ? new NamedPipeServerStream(Path.Combine(temp, "CoreFxPipe_" + name)) : null;
             var replies = new List<string>();
             if (server != null)
             {
@@ -58,6 +60,7 @@ namespace WinGetDownloader.Tests
         {
             Run();
             Assert.Equal(["Successfully"], Run());
+            Assert.Equal(["Successfully"], Run(listenAfter: 2000));
         }
 
         [Fact]
