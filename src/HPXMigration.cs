@@ -23,14 +23,14 @@ namespace WinGetDownloader
         {
             // The pipe lives in the caller's app container namespace, so the path needs this
             // process's session and the caller's SID.
-            var str = Constants.Sessions + "\\" + Process.GetCurrentProcess().SessionId + "\\" + Constants.AppContainerNamedObjects + "\\" + sid + "\\" + Constants.mypipe;
+            var pipePath = Constants.Sessions + "\\" + Process.GetCurrentProcess().SessionId + "\\" + Constants.AppContainerNamedObjects + "\\" + sid + "\\" + Constants.mypipe;
             try
             {
-                logWriter?.WriteLine("[PipeClient] Pipe path: " + str);
+                logWriter?.WriteLine("[PipeClient] Pipe path: " + pipePath);
 
                 client = new NamedPipeClientStream(
                     serverName: ".",
-                    pipeName: str,
+                    pipeName: pipePath,
                     direction: PipeDirection.InOut,
                     options: PipeOptions.Asynchronous);
                 logWriter?.WriteLine("[PipeClient] SessionId: " + Process.GetCurrentProcess().SessionId + ", SID: " + sid);
