@@ -62,9 +62,7 @@ namespace WinGetDownloader
         {
             var tempFolder = Path.GetTempPath();
             var logFileName = "HPXMigrationLog.txt";
-            var logFilePath = Path.Combine(tempFolder, logFileName);
-
-            return logFilePath;
+            return Path.Combine(tempFolder, logFileName);
         }
 
         public static async Task Main(string[] args)
